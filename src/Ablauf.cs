@@ -318,7 +318,7 @@ class Ablauf
         byte[] idx = Laden("https://i18n.prismlauncher.org/index_v2.json", 92, 93);
         string text = Encoding.UTF8.GetString(idx);
         Match abschnitt = Regex.Match(text, "\"" + sprache + "\"\\s*:\\s*\\{([^}]*)\\}");
-        Match datei = Regex.Match(abschnitt.Groups[1].Value, "\"file\"\\s*:\\s*\"([0-9a-z.]+)\"");
+        Match datei = Regex.Match(abschnitt.Groups[1].Value, "\"file\"\\s*:\\s*\"([0-9a-z._]+)\"");
         Match sha = Regex.Match(abschnitt.Groups[1].Value, "\"sha1\"\\s*:\\s*\"([0-9a-f]{40})\"");
         if (!text.Contains("MMC-TRANSLATION-INDEX") || !datei.Success || !sha.Success) throw new Exception("Sprache " + sprache + " nicht im Index");
         byte[] qm = Laden("https://i18n.prismlauncher.org/" + datei.Groups[1].Value, 93, 96);
@@ -357,6 +357,9 @@ class Ablauf
 
     byte[] Laden(string url, int von, int bis)
     {
+        // DRADELOR_QUELLE (z. B. http://127.0.0.1:8765) lenkt jeden Download um: https://HOST/PFAD wird QUELLE/HOST/PFAD
+        string quelle = Environment.GetEnvironmentVariable("DRADELOR_QUELLE");
+        if (!String.IsNullOrEmpty(quelle)) url = quelle.TrimEnd('/') + "/" + url.Substring(url.IndexOf("//") + 2);
         Exception letzter = null;
         for (int versuch = 1; versuch <= 3; versuch++)
         {
