@@ -11,7 +11,7 @@ static class Programm
     static int Main(string[] args)
     {
         // Downloads von GitHub und aus dem DradeLor-Paket brauchen TLS 1.2
-        try { ServicePointManager.SecurityProtocol = (SecurityProtocolType)(0x3000 | 0xC00); } catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
+        try { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls13 | SecurityProtocolType.Tls12; } catch (NotSupportedException) { ServicePointManager.SecurityProtocol = SecurityProtocolType.Tls12; }
         bool still = false;
         foreach (string a in args)
         {
