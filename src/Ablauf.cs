@@ -272,14 +272,14 @@ class Ablauf
                 if (!zielPfad.StartsWith(basis, StringComparison.OrdinalIgnoreCase))
                     throw new Exception("Ungültiger Pfad im Instanz-Paket: " + e.FullName);
                 if (e.FullName.EndsWith("/")) Directory.CreateDirectory(zielPfad);
-                else { Directory.CreateDirectory(Path.GetDirectoryName(zielPfad)); ZipFileExtensions.ExtractToFile(e, zielPfad, false); }
+                else { Directory.CreateDirectory(Path.GetDirectoryName(zielPfad)); e.ExtractToFile(zielPfad, false); }
             }
         }
 
         // Sanity: ist das Paket unser Modpack?
         string cfgSt = Path.Combine(stageNormal, "instance.cfg");
-        string kennung = File.Exists(cfgSt) ? CfgWert(cfgSt, "PreLaunchCommand") : null;
-        if (kennung == null || kennung.IndexOf(Kennung, StringComparison.OrdinalIgnoreCase) < 0
+        string vorstart = File.Exists(cfgSt) ? CfgWert(cfgSt, "PreLaunchCommand") : null;
+        if (vorstart == null || vorstart.IndexOf(Kennung, StringComparison.OrdinalIgnoreCase) < 0
             || !File.Exists(Path.Combine(stageNormal, ".minecraft", "om-update.ps1")))
         {
             Directory.Delete(stageNormal, true);
